@@ -1,0 +1,9 @@
+namespace BrataBex.FingerprintAPI.Models
+{
+    public enum RequestResult
+    {
+        SUCCESS,
+        InvalidToken,
+        ERROR_UNKNOWN
+    }
+}
