@@ -131,7 +131,8 @@ namespace BrataBex.FingerprintAPI
                 c.RoutePrefix = "swagger";
             });
 
-            app.UseCors(CorsPolicyName)
+            app.UseExceptionHandler("/error")
+                .UseCors(CorsPolicyName)
                 .UseRouting()
                 .Use((httpContext, next) =>
                 {
@@ -140,7 +141,7 @@ namespace BrataBex.FingerprintAPI
                         var token = httpContext.Request.Headers["X-Authorization"].ToString();
                         if(!token.StartsWith("Bearer"))
                             token = "Bearer " + token;
-                        httpContext.Request.Headers.Add("Authorization", token);
+                        httpContext.Request.Headers["Authorization"] = token;
                     }
                     return next();
                 })
@@ -148,8 +149,7 @@ namespace BrataBex.FingerprintAPI
                 {
                     endpoints.MapControllers();
                 })
-                .UseCors(CorsPolicyName)
-                .UseExceptionHandler("/error");
+                .UseCors(CorsPolicyName);
 
             Log.Information("Application started.");
         }

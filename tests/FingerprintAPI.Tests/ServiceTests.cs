@@ -49,6 +49,18 @@ namespace BrataBex.FingerprintAPI.Tests
         }
 
         [HttpGet]
+        public void Fail()
+        {
+            throw new InvalidOperationException("Broken");
+        }
+
+        [HttpGet("/error")]
+        public ActionResult Error()
+        {
+            return StatusCode(500, "Handled");
+        }
+
+        [HttpGet]
         public Task<ActionResult> Accept()
         {
             return CatchAndReturnErrors(ctx => Task.FromResult<ActionResult>(Accepted()));
@@ -152,6 +164,7 @@ namespace BrataBex.FingerprintAPI.Tests
             Assert.Equal("Denied", (string)error["description"]);
             error = await GetJson(client, "/test/Run?error=other", HttpStatusCode.InternalServerError);
             Assert.Equal("ERROR_UNKNOWN", (string)error["result"]);
+            Assert.Equal("Internal server error", (string)error["description"]);
             Assert.Equal(HttpStatusCode.Accepted, (await client.GetAsync("/test/Accept")).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/test/Nothing")).StatusCode);
         }
@@ -182,6 +195,8 @@ namespace BrataBex.FingerprintAPI.Tests
             var response = await client.GetAsync("/test/Info");
             Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
             Assert.Equal("Bearer abc", (string)JToken.Parse(await response.Content.ReadAsStringAsync())["authorization"]);
+            response = await client.GetAsync("/test/Fail");
+            Assert.Equal("Handled", await response.Content.ReadAsStringAsync());
         }
 
         [Fact]

@@ -98,7 +98,7 @@ namespace BrataBex.FingerprintAPI
             }
             catch (Exception ex)
             {
-                m_logger.Error($"{operationName} failed with {ex.Message}");
+                m_logger.Error(ex, $"{operationName} failed with {ex.Message}");
                 throw;
             }
         }
@@ -115,9 +115,9 @@ namespace BrataBex.FingerprintAPI
             {
                 return (rex.HttpStatusCode, ResultJSON.FromException(rex));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return (500, new ResultJSON { Result = RequestResult.ERROR_UNKNOWN, Description = ex.ToString() });
+                return (500, new ResultJSON { Result = RequestResult.ERROR_UNKNOWN, Description = "Internal server error" });
             }
         }
         // Wraps an action with logging
