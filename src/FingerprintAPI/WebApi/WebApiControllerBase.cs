@@ -56,7 +56,7 @@ namespace BrataBex.FingerprintAPI
                     context.RequestId = parsedRequestId;
             }
 
-            // Didn't receive request id didn't receive request id still? generate one!
+            // Still didn't receive a request id? Generate one!
             if (context.RequestId == 0) 
                 context.RequestId = RequestIdGenerator.Instance.Generate();
 
