@@ -137,8 +137,7 @@ namespace BrataBex.FingerprintAPI
             var result = await InternalProcess(action, requestContext, maxExpectedDurationMs);
             if (result.HttpStatusCode == 200)
             {
-                ActionResult actionResult = (ActionResult)result.ResponseBody;
-                return actionResult;
+                return (ActionResult)result.ResponseBody;
             }
 
             return StatusCode(result.HttpStatusCode, result.ResponseBody);
