@@ -1,4 +1,5 @@
 using System;
+using Microsoft.AspNetCore.Http;
 
 namespace BrataBex.FingerprintAPI.Models
 {
@@ -47,7 +48,7 @@ namespace BrataBex.FingerprintAPI.Models
         public string Description { get; }
         public int HttpStatusCode { get; }
 
-        public RequestException(RequestResult result, string errDesc=null, int httpStatusCode=400)
+        public RequestException(RequestResult result, string errDesc=null, int httpStatusCode=StatusCodes.Status400BadRequest)
             : base($"The request failed with {result} {errDesc}")
         {
             if (result == RequestResult.SUCCESS)

@@ -109,7 +109,7 @@ namespace BrataBex.FingerprintAPI
             try
             {
                 var result = await WithLogging(action, requestContext, maxExpectedDurationMs);
-                return (200, result);
+                return (StatusCodes.Status200OK, result);
             }
             catch (RequestException rex)
             {
@@ -117,7 +117,7 @@ namespace BrataBex.FingerprintAPI
             }
             catch (Exception)
             {
-                return (500, new ResultJSON { Result = RequestResult.ERROR_UNKNOWN, Description = "Internal server error" });
+                return (StatusCodes.Status500InternalServerError, new ResultJSON { Result = RequestResult.ERROR_UNKNOWN, Description = "Internal server error" });
             }
         }
         // Wraps an action with logging
@@ -125,7 +125,7 @@ namespace BrataBex.FingerprintAPI
             int maxExpectedDurationMs=5000)
         {
             var result = await InternalProcess(action, requestContext, maxExpectedDurationMs);
-            if (result.HttpStatusCode == 200)
+            if (result.HttpStatusCode == StatusCodes.Status200OK)
                 return (T)result.ResponseBody;
             else
                 return StatusCode(result.HttpStatusCode, result.ResponseBody);
@@ -135,7 +135,7 @@ namespace BrataBex.FingerprintAPI
             int maxExpectedDurationMs=5000)
         {
             var result = await InternalProcess(action, requestContext, maxExpectedDurationMs);
-            if (result.HttpStatusCode == 200)
+            if (result.HttpStatusCode == StatusCodes.Status200OK)
             {
                 return (ActionResult)result.ResponseBody;
             }
@@ -147,7 +147,7 @@ namespace BrataBex.FingerprintAPI
             int maxExpectedDurationMs = 5000)
         {
             var result = await InternalProcess<object>(async ctx => { await action(ctx); return null; }, requestContext, maxExpectedDurationMs);
-            if (result.HttpStatusCode == 200)
+            if (result.HttpStatusCode == StatusCodes.Status200OK)
                 return new OkResult();
 
             return StatusCode(result.HttpStatusCode, result.ResponseBody);
